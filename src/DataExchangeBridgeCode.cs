@@ -1,0 +1,11 @@
+using System.Data.Common;
+using System.Resources;
+namespace DxbClient
+{
+    /// <summary>
+    /// DataExchangeBridge Code
+    /// </summary>
+    public sealed partial class DataExchangeBridge
+    {
+    }
+}
