@@ -153,9 +153,6 @@ namespace DxbClient
             _datAdap.DeleteCommand.Transaction = _datAdap.SelectCommand.Transaction;
             _datAdap.UpdateCommand = _commBud.GetUpdateCommand();
             _datAdap.UpdateCommand.Transaction = _datAdap.SelectCommand.Transaction;
-            // A batch size of 0 lets the provider send all changed rows in the largest batches it
-            // supports, where it supports batching at all.
-            _datAdap.UpdateBatchSize = 0;
         }
 
         /// <summary>
@@ -401,6 +398,27 @@ namespace DxbClient
         }
 
         /// <summary>
+        /// 將多個查詢語句結果集分別填充到數據集的各個數據表
+        /// </summary>
+        /// <param name="dsToFill">需要填充的數據集</param>
+        /// <param name="queryStrs">查詢語句數組</param>
+        /// <returns>添加或刷新到 System.Data.DataSet 中行的數量</returns>
+        public int FillDataSet(DataSet dsToFill, string[] queryStrs)
+        {
+            if (queryStrs == null)
+                return 0;
+            // Each statement fills its own table, named Table1, Table2 and so on as
+            // TransactionFillSchema names them.
+            int i = 1;
+            int rows = 0;
+            foreach (string singleSql in queryStrs)
+            {
+                rows += FillDataSet(dsToFill, string.Format(CultureInfo.InvariantCulture, "Table{0}", new object[] { i++ }), singleSql);
+            }
+            return rows;
+        }
+
+        /// <summary>
         /// 更新數據庫數據表（單表更新）
         /// </summary>
         /// <param name="changedTable">數據成功刷新返回已修改的數據表</param>
@@ -413,10 +431,11 @@ namespace DxbClient
             // The table name is put into the SQL as it stands, so it must be a valid table name in
             // the database.
             string tempStr = string.Format(CultureInfo.InvariantCulture, "SELECT * FROM {0}", new object[] { changedTable.TableName });
-            // The previous query is kept so it can be restored after the update; on failure it is
-            // not restored.
-            string oldStr = _datAdap.SelectCommand.CommandText;
+            // The adapter is initialized first so a bridge that has run no query yet has a select
+            // command. The previous query is kept so it can be restored after the update; on
+            // failure it is not restored.
             InitializeAdapter(tempStr);
+            string oldStr = _datAdap.SelectCommand.CommandText;
             _datAdap.SelectCommand.CommandText = tempStr;
             // The builder must run after CommandText is set because it derives its commands from
             // the current SELECT.
@@ -598,16 +617,17 @@ namespace DxbClient
             // Each statement maps to names Table1, Table2 and so on; with three statements the
             // last is named Table3.
             int i = 1;
-            DataTable[] retDatTab = null;
+            ArrayList retDatTab = new ArrayList();
 
             foreach (string singleSql in sqlStr)
             {
-                retDatTab = TransactionFillSchema(datSet, singleSql, string.Format(CultureInfo.InvariantCulture, "Table{0}", new object[] { i++ }));
+                DataTable[] singleTabs = TransactionFillSchema(datSet, singleSql, string.Format(CultureInfo.InvariantCulture, "Table{0}", new object[] { i++ }));
+                if (singleTabs != null)
+                    retDatTab.AddRange(singleTabs);
             }
 
-            // Only the tables from the last statement are returned, though every statement adds
-            // its schema to the data set.
-            return retDatTab;
+            // The tables of every statement are returned, in the order of the statements.
+            return (DataTable[])retDatTab.ToArray(typeof(DataTable));
         }
 
         /// <summary>

@@ -22,8 +22,9 @@ namespace DxbClient
             _typeSel = new RestoreConnectionInfor(connMager);
         }
         /// <summary>
-        /// Builds the placeholder placed inside SQL text; for OleDb and Odbc every parameter is the
-        /// positional "?", so names are dropped and order decides binding.
+        /// Builds the placeholder placed inside SQL text; for OleDb and Odbc (and Other, which goes
+        /// through ODBC) every parameter is the positional "?", so names are dropped and order
+        /// decides binding.
         /// </summary>
         public string BuildSqlParameterName(string parName)
         {
@@ -53,6 +54,7 @@ namespace DxbClient
                 case DBConnectionType.OleDb:
                     return Convert.ToString('?');
                 case DBConnectionType.Odbc:
+                case DBConnectionType.Other:
                     return Convert.ToString('?');
                 default:
                     throw new InvalidOperationException(_resMgr.GetString("Exc_BuildSqlParameterName"));
@@ -64,7 +66,7 @@ namespace DxbClient
         }
         /// <summary>
         /// Builds the ParameterName set on a parameter object; unlike the SQL text, Oracle names
-        /// carry no ":" here and OleDb/Odbc names pass through unchanged.
+        /// carry no ":" here and OleDb/Odbc/Other names pass through unchanged.
         /// </summary>
         public string GetParameterName(string parName)
         {
@@ -89,6 +91,7 @@ namespace DxbClient
                     break;
                 case DBConnectionType.OleDb:
                 case DBConnectionType.Odbc:
+                case DBConnectionType.Other:
                     return parName;
                 default:
                     throw new InvalidOperationException(_resMgr.GetString("Exc_BuildSqlParameterName"));

@@ -83,14 +83,15 @@ namespace DxbClient
             }
         }
         /// <summary>
-        /// Fills the connection name from the file chosen, so a later lookup by name reopens the
-        /// same file.
+        /// Fills the connection name from the file chosen and clears the index, so a later lookup
+        /// by name reopens the same file.
         /// </summary>
         public ConnectionManager GetCurrentConnectionManager
         {
             get
             {
                 _connMgr.ConnectionName = Path.GetFileNameWithoutExtension(this._fpath);
+                _connMgr.ConnectionIndex = -1;
                 return _connMgr;
             }
         }

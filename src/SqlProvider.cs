@@ -195,6 +195,9 @@ namespace DxbClient
             _commBud.QuoteSuffix = "]";
             //initialize command builder
             base.InitializeCommandBuilder();
+            // A batch size of 0 lets SqlDataAdapter send all changed rows in the largest batches
+            // it supports.
+            _datAdap.UpdateBatchSize = 0;
         }
         #endregion
 
