@@ -22,6 +22,15 @@ for database in dxb dxb2; do
         psql_admin -c "CREATE DATABASE $database OWNER dxb"
 done
 
+# The SQL Server stand-in (stubs/tds_sqlite.py) on a free port, stopped when this script ends.
+port=$(python3 -c 'import socket; s = socket.socket(); s.bind(("127.0.0.1", 0)); print(s.getsockname()[1])')
+stand_in_dir=$(mktemp -d)
+python3 stubs/tds_sqlite.py "$port" "$stand_in_dir/dxb.db" &
+stand_in=$!
+trap 'kill "$stand_in"; rm -rf "$stand_in_dir"' EXIT
+for _ in $(seq 50); do (exec 3<>"/dev/tcp/127.0.0.1/$port") 2>/dev/null && break; sleep 0.1; done
+export DXB_TDS_PORT=$port
+
 # The connection folder is "<current dir>\ConnSerializeFiles"; Mono reads the backslash as a
 # separator only with MONO_IOMAP.
 export MONO_IOMAP=all

@@ -469,18 +469,20 @@ namespace DxbClient
                 resMgr.ReleaseAllResources();
                 throw new InvalidOperationException(preStr);
             }
-            string xmlStr = string.Empty;
+            System.Text.StringBuilder xmlStr = new System.Text.StringBuilder();
             using (SqlProvider provider = new SqlProvider(new ConnectionManager()))
             {
                 using (XmlReader xr = provider.ExecuteTransactionXmlReader(sqlStr))
                 {
-                    // Only the first top-level XML element is read; further elements in the result
-                    // are dropped.
-                    xmlStr = xr.ReadOuterXml();
+                    // The reader starts before the first node; every top-level element of the
+                    // result is read, since FOR XML RAW gives one for each row.
+                    xr.Read();
+                    while (xr.ReadState == ReadState.Interactive)
+                        xmlStr.Append(xr.ReadOuterXml());
                 }
                 provider.TransactionCommit();
             }
-            return xmlStr;
+            return xmlStr.ToString();
         }
 
         /// <summary>
