@@ -34,7 +34,7 @@ export DXB_TDS_PORT=$port
 # The connection folder is "<current dir>\ConnSerializeFiles"; Mono reads the backslash as a
 # separator only with MONO_IOMAP.
 export MONO_IOMAP=all
-dotnet build src/DxbClient.csproj
+dotnet build example/DxbExample.csproj
 status=0
 dotnet test tests/DxbClient.Tests.csproj 2>&1 | tee /tmp/dxbclient-test.log || status=$?
 summary=$(grep -E 'Failed: +[0-9]+, Passed: +[0-9]+' /tmp/dxbclient-test.log | tail -n 1)
