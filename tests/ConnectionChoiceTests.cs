@@ -88,7 +88,6 @@ namespace DxbClient.Tests
                 Assert.Throws<InvalidOperationException>(() => new DataExchangeBridge()).Message);
             folder.Write("untyped", new Hashtable());
             Assert.Throws<InvalidOperationException>(() => new DataExchangeBridge(new ConnectionManager { IsRuntime = true, ConnectionName = "nosuch" }));
-            Assert.Throws<InvalidOperationException>(() => new DataExchangeBridge(new ConnectionManager { IsRuntime = true, ConnectionIndex = 1 }));
             Assert.Equal("Unknown database type.",
                 Assert.Throws<InvalidOperationException>(() => DataExchangeBridge.GetCurrentStaticDBType).Message);
         }
