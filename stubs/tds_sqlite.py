@@ -5,7 +5,8 @@ It listens on 127.0.0.1 at the port it is given, speaks the part of TDS 7.4 that
 for DxbClient's SQL Server paths, and hands each statement to SQLite (the database file it is
 given), one SQLite connection per client connection, so each bridge has its own transaction.
 T-SQL that SQLite also reads passes as it is; SET, @@trancount, FOR XML RAW/AUTO, the bulk copy's
-queries and its bulk load are answered here.
+queries and its bulk load are answered here, and prepared statements (sp_prepexec, sp_execute,
+sp_unprepare) are kept by handle for the client connection.
 
     python3 stubs/tds_sqlite.py PORT DATABASE_FILE
 """
@@ -61,6 +62,11 @@ def done(code, status, count=None, cmd=0):
 def error(message):
     body = struct.pack("<iBB", 50000, 1, 16) + us_varchar(message) + b_varchar("tds_sqlite") + b_varchar("") + struct.pack("<i", 1)
     return token(0xAA, body)
+
+
+def return_value(name, handle):
+    """The RETURNVALUE token of an int output parameter, as sp_prepexec sends its handle back."""
+    return b"\xac" + struct.pack("<H", 0) + b_varchar(name) + struct.pack("<BIHBBBi", 0x01, 0, 0x01, INTN, 4, 4, handle)
 
 
 def env_change(kind, new, old):
@@ -230,6 +236,7 @@ class Session(socketserver.BaseRequestHandler):
         self.fmt_only = self.browse = False
         self.bulk_table = None
         self.transaction = 0
+        self.prepared, self.last_handle = {}, 0
 
     def finish(self):
         self.db.close()
@@ -337,17 +344,35 @@ class Session(socketserver.BaseRequestHandler):
                 values.append((name, reader.value(reader.type_info())))
             last = reader.pos >= len(payload)
             reader.pos += 1
-            if procedure not in (10, "sp_executesql"):
+            # sp_execute (12) and sp_unprepare (15) name a handle that sp_prepexec (13) gave out.
+            handle = values[0][1] if procedure in (12, 15) else None
+            if procedure in (12, 15) and handle not in self.prepared:
+                return out + error("handle %s is not prepared" % handle) + done(0xFE, DONE_ERROR)
+            text, returned = None, b""
+            if procedure in (10, "sp_executesql"):
+                text, values = values[0][1], values[2:]
+            elif procedure == 13:
+                self.last_handle += 1
+                self.prepared[self.last_handle] = text = values[2][1]
+                returned = return_value(values[0][0], self.last_handle)
+                values = values[3:]
+            elif procedure == 12:
+                text, values = self.prepared[handle], values[1:]
+            elif procedure == 15:
+                del self.prepared[handle]
+            else:
                 return out + error("procedure %s is not served by the stand-in" % procedure) + done(0xFE, DONE_ERROR)
-            parameters = {name.lstrip("@"): value for name, value in values[2:]}
-            # As in a procedure, SET options inside sp_executesql end with it.
-            options = (self.fmt_only, self.browse)
-            tokens, ran = self.statements(values[0][1], parameters, 0xFF, 0)
-            self.fmt_only, self.browse = options
-            out += tokens
-            if not ran:
-                return out + done(0xFE, DONE_ERROR)
-            out += b"\x79" + struct.pack("<i", 0) + done(0xFE, 0 if last else DONE_MORE)
+            if text is not None:
+                parameters = {name.lstrip("@"): value for name, value in values}
+                # As in a procedure, SET options inside the statement end with the call; a prepared
+                # statement runs its own again each time.
+                options = (self.fmt_only, self.browse)
+                tokens, ran = self.statements(text, parameters, 0xFF, 0)
+                self.fmt_only, self.browse = options
+                out += tokens
+                if not ran:
+                    return out + done(0xFE, DONE_ERROR)
+            out += returned + b"\x79" + struct.pack("<i", 0) + done(0xFE, 0 if last else DONE_MORE)
         return out
 
     def statement(self, sql, parameters, done_code, status):

@@ -51,6 +51,37 @@ namespace DxbClient.Tests
         }
 
         [Fact]
+        public void RunsAPreparedQueryAgainWithANewValue()
+        {
+            new ConnectionFolder().Write("mssql", SqlServer());
+            DataExchangeBridge.ExecuteSql("DROP TABLE IF EXISTS crate");
+            DataExchangeBridge.ExecuteSql("CREATE TABLE crate (id int PRIMARY KEY, label nvarchar(20))");
+            DataExchangeBridge.ExecuteSql("INSERT INTO crate VALUES (10, 'pears'), (20, 'figs'), (30, 'dates')");
+            const string query = "SELECT label FROM crate WHERE id > @lim ORDER BY id";
+            using (DataExchangeBridge dxb = new DataExchangeBridge())
+            {
+                IDataExchangeBridge bridge = dxb.GetDxbInstance;
+                IDataParameter limit = bridge.CreateQueryParameter();
+                limit.ParameterName = "@lim";
+                limit.DbType = DbType.Int32;
+                limit.Value = 15;
+                bridge.QueryParameters.Add(limit);
+                Assert.Equal(2, bridge.GetSingleDataTable(query).Rows.Count);
+                // SqlClient prepares the text of the next run (sp_prepexec), then runs it again by
+                // its handle (sp_execute).
+                bridge.PrepareExecute();
+                limit.Value = 25;
+                DataTable first = new DataTable();
+                Assert.Equal(1, bridge.FillSingleDataTable(first, query));
+                limit.Value = 5;
+                DataTable second = new DataTable();
+                Assert.Equal(3, bridge.FillSingleDataTable(second, query));
+                Assert.Equal("dates", first.Rows[0][0]);
+                Assert.Equal(new object[] { "pears", "figs", "dates" }, new[] { second.Rows[0][0], second.Rows[1][0], second.Rows[2][0] });
+            }
+        }
+
+        [Fact]
         public void SqlServerFileNeedsDataSourceAndCatalog()
         {
             ConnectionFolder folder = new ConnectionFolder();
