@@ -353,13 +353,22 @@ namespace DxbClient
             if (string.IsNullOrEmpty(sqlStr))
                 return dataRead;
             DataExchangeBridge dxb = new DataExchangeBridge();
-            // Commit here only closes any open connection; the instance is not disposed, so the
-            // reader owns the connection.
-            dxb.GetDxbInstance.TransactionCommit();
-            // CloseConnection ties the connection to the reader, so the caller must close the
-            // reader to release it.
-            dxb.GetDxbInstance.CommandBehaviorSetting = CommandBehavior.CloseConnection;
-            dataRead = dxb.GetDxbInstance.ExecuteTransactionDataReader(sqlStr);
+            try
+            {
+                // Commit here only closes any open connection; the instance is not disposed, so the
+                // reader owns the connection.
+                dxb.GetDxbInstance.TransactionCommit();
+                // CloseConnection ties the connection to the reader, so the caller must close the
+                // reader to release it.
+                dxb.GetDxbInstance.CommandBehaviorSetting = CommandBehavior.CloseConnection;
+                dataRead = dxb.GetDxbInstance.ExecuteTransactionDataReader(sqlStr);
+            }
+            catch
+            {
+                // No reader owns the connection when the statement fails, so the bridge releases it.
+                dxb.Dispose();
+                throw;
+            }
             return dataRead;
         }
 
@@ -377,16 +386,26 @@ namespace DxbClient
             // Like the version above, but there is no empty-text check, so a null or empty
             // statement returns null with the instance left undisposed.
             DataExchangeBridge dxb = new DataExchangeBridge();
-            dxb.GetDxbInstance.TransactionCommit();
-            dxb.GetDxbInstance.CommandTypeSetting = commType;
-            dxb.GetDxbInstance.QueryParameters.Clear();
-            foreach (TParameter item in paramList)
+            try
             {
-                dxb.GetDxbInstance.QueryParameters.Add(item);
+                dxb.GetDxbInstance.TransactionCommit();
+                dxb.GetDxbInstance.CommandTypeSetting = commType;
+                dxb.GetDxbInstance.QueryParameters.Clear();
+                foreach (TParameter item in paramList)
+                {
+                    dxb.GetDxbInstance.QueryParameters.Add(item);
+                }
+                dxb.GetDxbInstance.PrepareExecute();
+                dxb.GetDxbInstance.CommandBehaviorSetting = CommandBehavior.CloseConnection;
+                dataRead = dxb.GetDxbInstance.ExecuteTransactionDataReader(sqlStr);
             }
-            dxb.GetDxbInstance.PrepareExecute();
-            dxb.GetDxbInstance.CommandBehaviorSetting = CommandBehavior.CloseConnection;
-            dataRead = dxb.GetDxbInstance.ExecuteTransactionDataReader(sqlStr);
+            catch
+            {
+                // A null parameter list or a failing statement leaves no reader to own the
+                // connection, so the bridge releases it.
+                dxb.Dispose();
+                throw;
+            }
             return dataRead;
         }
 

@@ -47,7 +47,8 @@ namespace DxbClient
         {
             // Disposing the provider commits any open transaction and closes its connection.
             _idxb.Dispose();
-            // Finalization is skipped once disposed, so the resource manager is not released here.
+            // Finalization is skipped once disposed, so the resource manager is released here.
+            _resMgr.ReleaseAllResources();
             GC.SuppressFinalize(this);
         }
     }

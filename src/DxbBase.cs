@@ -64,6 +64,10 @@ namespace DxbClient
         /// </summary>
         private CultureInfo _dtLocale;
         /// <summary>
+        /// 最近一次經 FillError 事件交給處理程序的錯誤
+        /// </summary>
+        private Exception _fillError;
+        /// <summary>
         /// 儲存的 HashTable 數據
         /// </summary>
         protected Hashtable tempTab;
@@ -134,6 +138,8 @@ namespace DxbClient
         {
             if (OnFillErrorEvent != null)
                 OnFillErrorEvent(e);
+            // The adapter throws this error if the handler does not let the fill continue.
+            _fillError = e.Errors;
         }
 
         /// <summary>
@@ -315,16 +321,16 @@ namespace DxbClient
                 // A schema is read first only for text queries, so key and column information is
                 // in place before the rows are loaded.
                 if (_datAdap.SelectCommand.CommandType == CommandType.Text)
-                    dt = _datAdap.FillSchema(dt, SchemaType.Mapped);
+                    dt = _datAdap.FillSchema(dt, _schemaType);
                 if (dt != null)
                     _datAdap.Fill(dt);
             }
-            catch
+            catch (Exception ex)
             {
-                // With a FillError handler attached the error is swallowed and the partly filled
-                // table is returned; without one the transaction is rolled back and the error is
-                // passed on.
-                if (OnFillErrorEvent == null)
+                // With a FillError handler attached, an error it was told of is swallowed and the
+                // partly filled table is returned; any other error, such as one from the database,
+                // rolls the transaction back and is passed on.
+                if (OnFillErrorEvent == null || ex != _fillError)
                 {
                     if (_datAdap.SelectCommand.Transaction != null)
                         _datAdap.SelectCommand.Transaction.Rollback();
@@ -747,7 +753,16 @@ namespace DxbClient
                 }
                 catch
                 {
-                    _comm.Transaction.Rollback();
+                    try
+                    {
+                        _comm.Transaction.Rollback();
+                    }
+                    finally
+                    {
+                        // A failed commit still closes and releases the connection before its
+                        // error is passed on.
+                        _conn.Dispose();
+                    }
                     throw;
                 }
             }

@@ -132,7 +132,7 @@ namespace DxbClient
         void TransactionRollback();
 
         /// <summary>
-        /// Raised when a fill meets an error; with a handler the error is not thrown.
+        /// Raised when a fill meets an error in a row; with a handler that error is not thrown.
         /// </summary>
         event OnFillErrorEventHandler OnFillErrorEvent;
 

@@ -62,9 +62,14 @@ namespace DxbClient.Tests
             }
             using (DataExchangeBridge dxb = new DataExchangeBridge())
             {
-                dxb.GetDxbInstance.OnFillErrorEvent += delegate(FillErrorEventArgs args) { };
-                DataTable table = dxb.GetDxbInstance.GetSingleDataTable("SELECT nosuch FROM fe_tab");
+                Exception told = null;
+                dxb.GetDxbInstance.OnFillErrorEvent += delegate(FillErrorEventArgs args) { told = args.Errors; };
+                // A value too large for Decimal fails as its row is loaded.
+                DataTable table = dxb.GetDxbInstance.GetSingleDataTable("SELECT 1e40::numeric AS n");
                 Assert.Equal(0, table.Rows.Count);
+                Assert.IsType<OverflowException>(told);
+                // An error from the database never reaches the handler, so it is passed on.
+                Assert.Throws<OdbcException>(() => dxb.GetDxbInstance.GetSingleDataTable("SELECT nosuch FROM fe_tab"));
             }
         }
 

@@ -47,6 +47,23 @@ namespace DxbClient.Tests
         }
 
         [Fact]
+        public void SavesAFreshSetWithItsKeyGivenThenLoadsEveryRow()
+        {
+            ConnectionFolder.WithTable("tm_items");
+            ShopSet set = new ShopSet();
+            set.Tables["tm_items"].Rows.Add(3, "three");
+            using (TypedDataSetManager<ShopSet> manager = new TypedDataSetManager<ShopSet>(set))
+            {
+                manager.WhenTable("tm_items", "id", 3);
+                Assert.Equal(1, manager.UpdateData());
+            }
+            using (TypedDataSetManager<ShopSet> manager = new TypedDataSetManager<ShopSet>(set))
+            {
+                Assert.Equal(3, manager.BindData());
+            }
+        }
+
+        [Fact]
         public void LoadsTheStoredQueriesWithTheirParameters()
         {
             ConnectionFolder.WithTable("tm_items");

@@ -31,12 +31,13 @@ namespace DxbClient.DataExchangeBridgeExtension
             {
                 return _connMgr;
             }
-            // Commits pending work on the old connection before switching, then rebuilds the
-            // bridge and the name formatter for the new settings.
+            // Commits pending work on the old connection and releases the old bridge before
+            // switching, then rebuilds the bridge and the name formatter for the new settings.
             set
             {
                 this._connMgr = value;
                 this._IBridge.TransactionCommit();
+                this._IBridge.Dispose();
                 //reference to another database object
                 DataExchangeBridge dxb = new DataExchangeBridge(this._connMgr);
                 this._IBridge = dxb.GetDxbInstance;
@@ -125,9 +126,9 @@ namespace DxbClient.DataExchangeBridgeExtension
                 {
                     continue;
                 }
-                // Only the text after the first dot is taken, so a parameter name containing a dot
-                // is cut short.
-                op_parName = _key.Split('.')[1];
+                // The text after the table name and its dot is the parameter name, so a table name
+                // such as "dbo.Orders" is not taken for part of it.
+                op_parName = _key.Substring(tabName.Length + 1);
                 param = this._IBridge.CreateQueryParameter();
                 param.ParameterName = this._parName.GetParameterName(op_parName);
                 param.Value = qs_item.Value;
@@ -323,6 +324,15 @@ namespace DxbClient.DataExchangeBridgeExtension
         public Int32 UpdateData()
         {
             Int32 af = 0;
+            // Default queries and their placeholder key values serve this update alone: the stored
+            // parameters are set aside and put back afterwards, so a key value given through
+            // WhenTable meets no duplicate and a later BindData loads every row.
+            Hashtable storedParams = null;
+            if (this._queryStr.SqlStrings.Count == 0)
+            {
+                storedParams = (Hashtable)this._queryStr.QueryParameters.Clone();
+                this._queryStr.QueryParameters.Clear();
+            }
             //set default Update sql string
             this.DefaultUpdateSQL();
             try
@@ -342,6 +352,18 @@ namespace DxbClient.DataExchangeBridgeExtension
             {
                 this._IBridge.TransactionRollback();
                 throw;
+            }
+            finally
+            {
+                if (storedParams != null)
+                {
+                    this._queryStr.SqlStrings.Clear();
+                    this._queryStr.QueryParameters.Clear();
+                    foreach (DictionaryEntry item in storedParams)
+                    {
+                        this._queryStr.QueryParameters.Add(item.Key, item.Value);
+                    }
+                }
             }
             return af;
         }
