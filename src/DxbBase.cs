@@ -419,7 +419,7 @@ namespace DxbClient
             int rows = 0;
             foreach (string singleSql in queryStrs)
             {
-                rows += FillDataSet(dsToFill, string.Format(CultureInfo.InvariantCulture, "Table{0}", new object[] { i++ }), singleSql);
+                rows += FillDataSet(dsToFill, string.Format(CultureInfo.InvariantCulture, "Table{0}", i++), singleSql);
             }
             return rows;
         }
@@ -436,7 +436,7 @@ namespace DxbClient
                 return 0;
             // The table name is put into the SQL as it stands, so it must be a valid table name in
             // the database.
-            string tempStr = string.Format(CultureInfo.InvariantCulture, "SELECT * FROM {0}", new object[] { changedTable.TableName });
+            string tempStr = string.Format(CultureInfo.InvariantCulture, "SELECT * FROM {0}", changedTable.TableName);
             // The adapter is initialized first so a bridge that has run no query yet has a select
             // command. The previous query is kept so it can be restored after the update; on
             // failure it is not restored.
@@ -627,7 +627,7 @@ namespace DxbClient
 
             foreach (string singleSql in sqlStr)
             {
-                DataTable[] singleTabs = TransactionFillSchema(datSet, singleSql, string.Format(CultureInfo.InvariantCulture, "Table{0}", new object[] { i++ }));
+                DataTable[] singleTabs = TransactionFillSchema(datSet, singleSql, string.Format(CultureInfo.InvariantCulture, "Table{0}", i++));
                 if (singleTabs != null)
                     retDatTab.AddRange(singleTabs);
             }
