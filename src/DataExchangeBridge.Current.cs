@@ -127,8 +127,7 @@ namespace DxbClient
             get
             {
                 // Reads the stored settings again on each call to choose the parameter type.
-                DBConnectionType currentType = GetCurrentStaticDBType;
-                switch (currentType)
+                switch (GetCurrentStaticDBType)
                 {
                     case DBConnectionType.SqlServer:
                         return new SqlParameter();

@@ -37,9 +37,7 @@ namespace DxbClient
             {
                 return results;
             }
-            //initialize
-            DBConnectionType _dbType = _typeSel.GetDatabaseType;
-            switch (_dbType)
+            switch (_typeSel.GetDatabaseType)
             {
                 case DBConnectionType.SqlServer:
                     // Stripping any existing prefix first keeps the result single-prefixed, so
@@ -52,10 +50,10 @@ namespace DxbClient
                     results = string.Format(CultureInfo.InvariantCulture, ":{0}", parName);
                     break;
                 case DBConnectionType.OleDb:
-                    return Convert.ToString('?');
+                    return "?";
                 case DBConnectionType.Odbc:
                 case DBConnectionType.Other:
-                    return Convert.ToString('?');
+                    return "?";
                 default:
                     throw new InvalidOperationException(_resMgr.GetString("Exc_BuildSqlParameterName"));
             }
@@ -78,9 +76,7 @@ namespace DxbClient
             {
                 return results;
             }
-            //initialize
-            DBConnectionType _dbType = _typeSel.GetDatabaseType;
-            switch (_dbType)
+            switch (_typeSel.GetDatabaseType)
             {
                 case DBConnectionType.SqlServer:
                     parName = parName.Replace("@", "");

@@ -105,8 +105,7 @@ namespace DxbClient
                 return myProtect;
             // UTF-16 bytes are protected, so a five-character string is 10 bytes before
             // protection.
-            byte[] protectedData = ProtectedData.Protect(myProtect,_entropy,_scope);
-            return protectedData;
+            return ProtectedData.Protect(myProtect,_entropy,_scope);
         }
 
         /// <summary>
@@ -124,8 +123,7 @@ namespace DxbClient
             // Throws a CryptographicException if the data was protected on another machine or with
             // other entropy.
             byte[] unProtect = ProtectedData.Unprotect(datToDec,_entropy,_scope);
-            string resStr = Encoding.Unicode.GetString(unProtect);
-            return resStr;
+            return Encoding.Unicode.GetString(unProtect);
         }
         #endregion
      }

@@ -31,7 +31,6 @@ namespace DxbClient
                 // The binder limits which types the file may contain before any object is created.
                 bf.Binder = new ConnectionFileBinder();
                 _resHash = (Hashtable)bf.Deserialize(fs);
-                bf = null;
             }
         }
 
@@ -61,8 +60,7 @@ namespace DxbClient
             {
                 _handleSelection = new MissingSpecifySelect();
             }
-            String cFile = _handleSelection.GetConnectionFilePath();
-            return cFile;
+            return _handleSelection.GetConnectionFilePath();
         }
         public Hashtable GetConnectionHashtable
         {
