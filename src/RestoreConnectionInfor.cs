@@ -20,9 +20,9 @@ namespace DxbClient
         private ResourceManager _resMgr;
         private String _fpath;
 
-        public RestoreConnectionInfor(ConnectionManager connSelType)
+        public RestoreConnectionInfor(ConnectionManager connMgr)
         {
-            _connMgr = connSelType;
+            _connMgr = connMgr;
             _resMgr = new ResourceManager(typeof(CHSDesc));
             _fpath = this.ChooseConnection();
             using (FileStream fs = new FileStream(this._fpath, FileMode.Open, FileAccess.Read, FileShare.Read))

@@ -110,16 +110,16 @@ namespace DxbClient.DataExchangeBridgeExtension
             _IBridge.QueryParameters.Clear();
             //---------------------------------
             //parameter name and value item
-            String op_parName;
+            String paramName;
             IDataParameter param;
             //---------------------------------
             //set the query parameter of each
-            IDictionaryEnumerator qs_item = _queryStr.QueryParameters.GetEnumerator();
-            while (qs_item.MoveNext())
+            IDictionaryEnumerator paramItem = _queryStr.QueryParameters.GetEnumerator();
+            while (paramItem.MoveNext())
             {
                 //---------------------------------
                 //execpt the table name mismatch elements
-                String _key = qs_item.Key.ToString();
+                String _key = paramItem.Key.ToString();
                 // Keys have the form "Table.Param"; only those for this table are bound, e.g.
                 // "Orders.Id" binds Id when tabName is "Orders".
                 if (string.IsNullOrEmpty(_key) || !_key.StartsWith(tabName + ".", StringComparison.Ordinal))
@@ -128,10 +128,10 @@ namespace DxbClient.DataExchangeBridgeExtension
                 }
                 // The text after the table name and its dot is the parameter name, so a table name
                 // such as "dbo.Orders" is not taken for part of it.
-                op_parName = _key.Substring(tabName.Length + 1);
+                paramName = _key.Substring(tabName.Length + 1);
                 param = this._IBridge.CreateQueryParameter();
-                param.ParameterName = this._parName.GetParameterName(op_parName);
-                param.Value = qs_item.Value;
+                param.ParameterName = this._parName.GetParameterName(paramName);
+                param.Value = paramItem.Value;
                 _IBridge.QueryParameters.Add(param);
             }
         }
@@ -168,9 +168,9 @@ namespace DxbClient.DataExchangeBridgeExtension
             }
             //---------------------------------
             //Basic query string
-            const string _querySql1 = "SELECT * FROM {0} WHERE {1} = {2}";
-            const string _querySql2 = "SELECT * FROM {0}";
-            bool mark;
+            const string keyQuerySql = "SELECT * FROM {0} WHERE {1} = {2}";
+            const string tableQuerySql = "SELECT * FROM {0}";
+            bool hasKeyParameter;
             //---------------------------------
             //iterator all of the datatable
             foreach (DataTable tab in this._datEntity.Tables)
@@ -180,7 +180,7 @@ namespace DxbClient.DataExchangeBridgeExtension
                 {
                     continue;
                 }
-                mark = false;
+                hasKeyParameter = false;
                 //---------------------------------
                 //add new query parameter
                 //filter primary key column data type
@@ -199,7 +199,7 @@ namespace DxbClient.DataExchangeBridgeExtension
                     // The parameter values are placeholders; the select only supplies the schema
                     // the adapter needs for generated update commands.
                     _queryStr.AddParameter(tab.TableName, tab.PrimaryKey[0].ColumnName, 0);
-                    mark = true;
+                    hasKeyParameter = true;
                 }
                 //---------------------------------
                 //string
@@ -208,35 +208,35 @@ namespace DxbClient.DataExchangeBridgeExtension
                     tab.PrimaryKey[0].DataType == typeof(Char))
                 {
                     _queryStr.AddParameter(tab.TableName, tab.PrimaryKey[0].ColumnName, "*");
-                    mark = true;
+                    hasKeyParameter = true;
                 }
                 //---------------------------------
                 //datatime
                 if (tab.PrimaryKey[0].DataType == typeof(DateTime))
                 {
                     _queryStr.AddParameter(tab.TableName, tab.PrimaryKey[0].ColumnName, DateTime.Now);
-                    mark = true;
+                    hasKeyParameter = true;
                 }
                 //---------------------------------
                 //bool
                 if (tab.PrimaryKey[0].DataType == typeof(Boolean))
                 {
                     _queryStr.AddParameter(tab.TableName, tab.PrimaryKey[0].ColumnName, false);
-                    mark = true;
+                    hasKeyParameter = true;
                 }
                 //---------------------------------
                 //timespan
                 if (tab.PrimaryKey[0].DataType == typeof(TimeSpan))
                 {
                     _queryStr.AddParameter(tab.TableName, tab.PrimaryKey[0].ColumnName, TimeSpan.MinValue);
-                    mark = true;
+                    hasKeyParameter = true;
                 }
                 //---------------------------------
                 //byte
                 if (tab.PrimaryKey[0].DataType == typeof(Byte))
                 {
                     _queryStr.AddParameter(tab.TableName, tab.PrimaryKey[0].ColumnName, 0);
-                    mark = true;
+                    hasKeyParameter = true;
                 }
 
                 #endregion
@@ -246,7 +246,7 @@ namespace DxbClient.DataExchangeBridgeExtension
                 this._queryStr.SqlStrings.Add(
                                     tab.TableName,
                                     string.Format(CultureInfo.InvariantCulture,
-                                        (mark ? _querySql1 : _querySql2),
+                                        (hasKeyParameter ? keyQuerySql : tableQuerySql),
                                         tab.TableName,
                                         tab.PrimaryKey[0].ColumnName,
                                         _parName.BuildSqlParameterName(tab.PrimaryKey[0].ColumnName)));
@@ -277,7 +277,7 @@ namespace DxbClient.DataExchangeBridgeExtension
         /// </exception>
         public Int32 BindData()
         {
-            Int32 af = 0;
+            Int32 affectedRows = 0;
             //set default query sql string
             this.DefaultBindingSQL();
             try
@@ -297,7 +297,7 @@ namespace DxbClient.DataExchangeBridgeExtension
                     //set parameters
                     SetQueryParams(tabItem);
                     // transaction mode fill single data table
-                    af += this._IBridge.FillSingleDataTable(this._datEntity.Tables[tabItem], this._queryStr.SqlStrings[tabItem]);
+                    affectedRows += this._IBridge.FillSingleDataTable(this._datEntity.Tables[tabItem], this._queryStr.SqlStrings[tabItem]);
                 }
                 this._IBridge.TransactionCommit();
                 this._datEntity.EnforceConstraints = true;
@@ -314,7 +314,7 @@ namespace DxbClient.DataExchangeBridgeExtension
                     _resMgr.ReleaseAllResources();
                 }
             }
-            return af;
+            return affectedRows;
         }
 
         /// <summary>
@@ -323,7 +323,7 @@ namespace DxbClient.DataExchangeBridgeExtension
         /// <returns></returns>
         public Int32 UpdateData()
         {
-            Int32 af = 0;
+            Int32 affectedRows = 0;
             // Default queries and their placeholder key values serve this update alone: the stored
             // parameters are set aside and put back afterwards, so a key value given through
             // WhenTable meets no duplicate and a later BindData loads every row.
@@ -343,7 +343,7 @@ namespace DxbClient.DataExchangeBridgeExtension
                     this.SetQueryParams(tabItem);
                     // A configured name missing from the data set passes a null table to the
                     // bridge.
-                    af += this._IBridge.UpdateTransactionDataTable(this._datEntity.Tables[tabItem], this._queryStr.SqlStrings[tabItem]);
+                    affectedRows += this._IBridge.UpdateTransactionDataTable(this._datEntity.Tables[tabItem], this._queryStr.SqlStrings[tabItem]);
                 }
                 this._IBridge.TransactionCommit();
                 this._datEntity.AcceptChanges();
@@ -365,7 +365,7 @@ namespace DxbClient.DataExchangeBridgeExtension
                     }
                 }
             }
-            return af;
+            return affectedRows;
         }
         /// <summary>
         /// Release All Of The ManagerResource
