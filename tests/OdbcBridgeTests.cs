@@ -9,7 +9,7 @@ using DxbClient;
 namespace DxbClient.Tests
 {
     /// <summary>
-    /// The bridge's jobs through ODBC on the local PostgreSQL.
+    /// What the bridge does through ODBC on the local PostgreSQL.
     /// </summary>
     public class OdbcBridgeTests
     {

@@ -10,7 +10,7 @@ using DxbClient;
 namespace DxbClient.Tests
 {
     /// <summary>
-    /// The SQL Server jobs, on the TDS stand-in of stubs/ whose port check.sh puts in DXB_TDS_PORT.
+    /// The SQL Server paths, on the TDS stand-in of stubs/ whose port check.sh puts in DXB_TDS_PORT.
     /// </summary>
     public class SqlServerTests
     {
